@@ -30,7 +30,7 @@ internal static class RadioInput
             Aim();
             // A held radio is toggled through the ItemToggle patch, not here.
             if (aimedRadio && !aimedRadio.GrabbedLocally)
-                aimedRadio.Request((byte)RadioAction.Toggle);
+                aimedRadio.Request((byte)RadioPlayback.Toggle);
         }
     }
 
@@ -110,7 +110,7 @@ internal static class RadioInput
             var radio = __instance.GetComponent<RadioPlayback>();
             if (!radio) return true;
             if (!radio.Mounted && __instance.toggleState != __0)
-                radio.Request((byte)RadioAction.Toggle);
+                radio.Request((byte)RadioPlayback.Toggle);
             return false;
         }
     }

@@ -1,9 +1,12 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using IxviZo;
+using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -33,4 +36,10 @@ sealed class World
         Console.SetOut(Output);
         Game.Boot(Folder);
     }
+}
+
+static class Find
+{
+    public static GameObject Radio() => Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).Single(item => item.item.name == RadioItem.AssetName).gameObject;
+    public static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 0.001f, $"expected {expected}, got {actual}");
 }

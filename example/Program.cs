@@ -91,15 +91,10 @@ string Run(string[] words)
     if (!radio) return words[0] is "look" or "knock" ? "no radio here" : $"unknown line '{string.Join(' ', words)}'";
     switch (words[0])
     {
-        case "look":
-            var bounds = radio.transform.Find("Radio grab bounds").GetComponent<BoxCollider>();
-            var camera = GameDirector.instance.MainCamera.transform;
-            Game.Look(bounds.transform.TransformPoint(bounds.center));
+        case "look" when words[1] == "radio":
             var side = words.Length == 2 ? 0 : words[2] == "right" ? 1 : words[2] == "left" ? -1 : throw new FormatException();
-            // The viewer's left and right edges, whichever way the radio faces.
-            var across = Mathf.Sign(Vector3.Dot(camera.right, bounds.transform.right)) * side * bounds.size.x * 0.45f;
-            Game.Look(bounds.transform.TransformPoint(bounds.center + Vector3.right * across));
-            return $"looking at the radio{(side == 0 ? "" : " " + words[2])} from {camera.position}";
+            Game.Look(radio.transform.Find("Radio grab bounds").GetComponent<BoxCollider>(), side);
+            return $"looking at the radio{(side == 0 ? "" : " " + words[2])} from {GameDirector.instance.MainCamera.transform.position}";
         case "knock":
             Game.Knock(radio, Vector3.up * Number(1), Vector3.up);
             return Status(radio);

@@ -18,7 +18,7 @@ public class MusicTests
     [Fact]
     public void TracksLoadFromTheMusicFolderBesideThePlugin()
     {
-        var world = new World("", ("B.WAV", Wav(2)), ("a.wav", Wav(1)), ("notes.txt", "not music"u8.ToArray()), ("silent.wav", Wav(0)));
+        World.Start("", ("B.WAV", Wav(2)), ("a.wav", Wav(1)), ("notes.txt", "not music"u8.ToArray()), ("silent.wav", Wav(0)));
         Engine.Run(0.1f);
 
         Assert.Equal("a.wav", RadioMusic.FirstTrack);
@@ -26,14 +26,14 @@ public class MusicTests
         Assert.Equal(1f, RadioMusic.GetTrack("a.wav").length, 3);
         Assert.Equal(2f, RadioMusic.GetTrack("B.WAV").length, 3);
         Assert.Null(RadioMusic.GetTrack("notes.txt"));
-        Assert.DoesNotContain("notes.txt", world.Output.ToString());
-        Assert.Contains("[Warning:MA Portable Radio] Could not load radio track: silent.wav", world.Output.ToString());
+        Assert.DoesNotContain("notes.txt", World.Output.ToString());
+        Assert.Contains("[Warning:MA Portable Radio] Could not load radio track: silent.wav", World.Output.ToString());
     }
 
     [Fact]
     public void NextTrackWrapsAndTakesAnUnknownNameToTheFirst()
     {
-        new World("", ("one.wav", Wav(0.1f)), ("two.wav", Wav(0.1f)));
+        World.Start("", ("one.wav", Wav(0.1f)), ("two.wav", Wav(0.1f)));
         Engine.Run(0.1f);
 
         Assert.Equal("one.wav", RadioMusic.NextTrack("two.wav"));

@@ -9,12 +9,12 @@ public class ShopTests
     [Fact]
     public void RunStartRegistersTheRadioBuiltFromTheDonorAndTheShopRadio()
     {
-        var world = new World("[Radio]\nBase price = 8000\n");
+        World.Start("[Radio]\nBase price = 8000\n");
         Game.StartRun();
 
         var item = StatsManager.instance.itemDictionary[RadioItem.AssetName];
         Assert.Equal((8000f, 8000f), (item.value.valueMin, item.value.valueMax));
-        Assert.Contains("Registered Item MA Portable Radio with a base price of 8000.", world.Output.ToString());
+        Assert.Contains("Registered Item MA Portable Radio with a base price of 8000.", World.Output.ToString());
         var radio = item.prefab.Prefab;
         Assert.NotNull(radio.transform.Find("Radio model/Radio Mesh/Frame/Handle").GetComponent<MeshRenderer>());
         var bounds = radio.transform.Find("Radio grab bounds").GetComponent<BoxCollider>();
@@ -29,27 +29,27 @@ public class ShopTests
     [Fact]
     public void TheShopStocksOneRadioOnTheDecorativeRadiosSpotAndHidesThatOne()
     {
-        new World();
+        World.Start();
         Game.StartRun();
         Game.LoadShop();
         Engine.Step();
 
         var shopRadio = Object.FindObjectsByType<ShopRadio>(FindObjectsSortMode.None).Single();
         var frame = shopRadio.transform.Find("Radio Mesh/Frame").GetComponent<Renderer>();
-        Find.Near(frame.bounds.center + Vector3.up * 0.04f, Find.Radio().transform.position);
+        World.Near(frame.bounds.center + Vector3.up * 0.04f, World.Radio().transform.position);
         Assert.False(shopRadio.enabled || frame.enabled || shopRadio.musicSource.isPlaying);
     }
 
     [Fact]
     public void AMissingDonorWarnsOnceAndALaterRunStartRegisters()
     {
-        var world = new World();
+        World.Start();
         var items = StatsManager.instance.itemDictionary;
         var donor = items["Item Melee Frying Pan"];
         items.Remove(donor.name);
         Game.StartRun();
         Game.StartRun();
-        Assert.Single(world.Output.ToString().Split('\n'), line => line.StartsWith("[Warning:MA Portable Radio]"));
+        Assert.Single(World.Output.ToString().Split('\n'), line => line.StartsWith("[Warning:MA Portable Radio]"));
         Assert.False(items.ContainsKey(RadioItem.AssetName));
 
         items[donor.name] = donor;
@@ -60,39 +60,39 @@ public class ShopTests
     [Fact]
     public void WithoutTheDecorativeRadioItGoesOnAFreeSmallShelfElseAtTheCheckout()
     {
-        new World();
+        World.Start();
         Game.StartRun();
         Game.LoadShop(bare: true);
-        Find.Near(new Vector3(-1, 1, 2), Find.Radio().transform.position);
+        World.Near(new Vector3(-1, 1, 2), World.Radio().transform.position);
 
         StatsManager.instance.itemDictionary["Item Melee Frying Pan"].maxAmountInShop = 4;
         Game.LoadShop(bare: true);
-        Find.Near(new Vector3(3, 1.25f, 0), Find.Radio().transform.position);
+        World.Near(new Vector3(3, 1.25f, 0), World.Radio().transform.position);
     }
 
     [Fact]
     public void WithNoPendingListTheRadioIsSpawnedAtOnceAndOnlyOnce()
     {
-        new World();
+        World.Start();
         Game.StartRun();
         Game.LoadShop(bare: true);
-        Object.DestroyImmediate(Find.Radio());
+        Object.DestroyImmediate(World.Radio());
 
         ShopManager.instance.ShopInitialize(null);
-        Find.Near(new Vector3(-1, 1, 2), Find.Radio().transform.position);
+        World.Near(new Vector3(-1, 1, 2), World.Radio().transform.position);
         ShopManager.instance.ShopInitialize(null);
-        Find.Radio();
+        World.Radio();
     }
 
     [Fact]
     public void OtherPendingCopiesAreDroppedAndTheAddOnGetsNoChanceInTheShop()
     {
-        new World();
+        World.Start();
         Game.StartRun();
         var item = StatsManager.instance.itemDictionary[RadioItem.AssetName];
         item.maxAmountInShop = 2;
         Game.LoadShop();
-        Find.Radio();
+        World.Radio();
 
         Assert.Equal(0, MoreStandsForShops.Plugin.GetItemSpawnChance(item));
         Assert.Equal(50, MoreStandsForShops.Plugin.GetItemSpawnChance(StatsManager.instance.itemDictionary["Item Melee Frying Pan"]));

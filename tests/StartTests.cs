@@ -8,11 +8,11 @@ public class StartTests
     [Fact]
     public void PluginStartsThroughTheChainloaderAndUnpatchesWhenDestroyed()
     {
-        var world = new World("[Radio]\nBase price = 8000\nStarting volume = 12\n");
+        World.Start("[Radio]\nBase price = 8000\nStarting volume = 12\n");
 
         Assert.Equal(8000, Plugin.Price.Value);
         Assert.Equal(10, Plugin.Volume.Value);
-        Assert.Contains("[Info:BepInEx] Loading [MA Portable Radio 0.3.1]", world.Output.ToString());
+        Assert.Contains("[Info:BepInEx] Loading [MA Portable Radio 0.3.1]", World.Output.ToString());
         var patched = new[]
         {
             AccessTools.Method(typeof(StatsManager), "RunStartStats"), AccessTools.Method(typeof(ShopManager), "ShopInitialize"),

@@ -23,7 +23,7 @@ public static class Game
         PhotonNetwork.LeaveRoom();
         scene = "";
         UnityEngine.InputSystem.Mouse.current.leftButton.isPressed = false;
-        Object.DontDestroyOnLoad(Part("Game Managers", null, default, typeof(GameDirector), typeof(StatsManager), typeof(PunManager), typeof(AudioManager), typeof(MissionUI)));
+        Object.DontDestroyOnLoad(Part("Game Managers", null, default, typeof(GameDirector), typeof(StatsManager), typeof(PunManager), typeof(AudioManager), typeof(MissionUI), typeof(EnemyDirector)));
         AudioManager.instance.SoundMasterGroup = new AudioMixerGroup { name = "Sound Master" };
         var assets = Part("Assets", null, default).transform;
         assets.gameObject.SetActive(false);
@@ -50,8 +50,8 @@ public static class Game
         var radio = Part("Shop Radio", module.transform, new Vector3(0, 1, 0), typeof(Rigidbody), typeof(ShopRadio), typeof(AudioSource));
         radio.transform.localRotation = Quaternion.Euler(0, 90, 0);
         (radio.GetComponent<ShopRadio>().musicSource = radio.GetComponent<AudioSource>()).clip = Silence("Shop Music", 30);
-        var frame = Box(Part("Frame", Part("Radio Mesh", radio.transform, default).transform, new Vector3(0, 0.15f, 0)), new Vector3(0.6f, 0.3f, 0.2f));
-        Box(Part("Handle", frame.transform, new Vector3(0, 0.2f, 0)), new Vector3(0.4f, 0.05f, 0.05f));
+        var frame = Box(Part("Frame", Part("Radio Mesh", radio.transform, default).transform, new Vector3(0, 0.15f, 0)), new Vector3(0.2f, 0.3f, 0.6f));
+        Box(Part("Handle", frame.transform, new Vector3(0, 0.2f, 0)), new Vector3(0.05f, 0.05f, 0.4f));
         Part("Light", radio.transform, default, typeof(BoxCollider));
         Resources.assets[RadioModule] = module;
 
@@ -80,8 +80,8 @@ public static class Game
     public static void LoadLevel()
     {
         Load("Level");
-        Part("Enemy Director", null, default, typeof(EnemyDirector));
-        var cart = Part("Cart", null, new Vector3(1.2f, 0, 2.2f), typeof(PhotonView), typeof(PhysGrabCart));
+        var cart = Part("Cart", null, new Vector3(0.8f, 0, 3), typeof(PhotonView), typeof(PhysGrabCart));
+        cart.transform.localRotation = Quaternion.Euler(0, 90, 0);
         Part("In Cart", cart.transform, new Vector3(0, 0.5f, 0)).transform.localScale = new Vector3(1.2f, 0.6f, 0.7f);
         var walls = Part("Cart Wall Collider", cart.transform, default).transform;
         foreach (var side in new[] { 1, -1 })
@@ -115,6 +115,15 @@ public static class Game
     {
         var camera = GameDirector.instance.MainCamera.transform;
         camera.rotation = Quaternion.LookRotation(point - camera.position);
+    }
+
+    /// <summary>Looks at a box's centre, or with side 1 or -1 near the viewer's right or left edge of it.</summary>
+    public static void Look(BoxCollider box, int side)
+    {
+        var camera = GameDirector.instance.MainCamera.transform;
+        Look(box.transform.TransformPoint(box.center));
+        var across = Mathf.Sign(Vector3.Dot(camera.right, box.transform.right)) * side * box.size.x * 0.45f;
+        Look(box.transform.TransformPoint(box.center + Vector3.right * across));
     }
 
     public static void Press(InputKey key)

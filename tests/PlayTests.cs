@@ -163,7 +163,7 @@ public class PlayTests
     [Fact]
     public void WithOneTrackAKnockKeepsIt()
     {
-        var radio = World.Level("", ("only.wav", MusicTests.Wav(1)));
+        var radio = World.Level("", 0, ("only.wav", MusicTests.Wav(1)));
         World.SwitchOn(radio);
         Game.Knock(radio.gameObject, Vector3.up * 3, Vector3.up);
         Assert.Equal("only", radio.Speaker().clip.name);
@@ -202,14 +202,7 @@ public class PlayTests
     [Fact]
     public void APlaybackStartedBeforeTheRoomClockWrappedKeepsItsPlace()
     {
-        World.Start("", ("long.wav", MusicTests.Wav(20)));
-        Engine.Run(0.1f);
-        Photon.Pun.PhotonNetwork.JoinRoom(new Photon.Realtime.Player(2), new Photon.Realtime.Player(1));
-        Game.StartRun();
-        Game.Buy(RadioItem.AssetName);
-        Game.LoadLevel();
-        var radio = World.Radio().GetComponent<RadioPlayback>();
-
+        var radio = World.Level("", 2, ("long.wav", MusicTests.Wav(20)));
         Photon.Pun.PhotonNetwork.TimeOffset = 3 - Time.timeAsDouble;
         radio.photonView.Receive(Photon.Pun.PhotonNetwork.MasterClient, "IxviZoState", 1, true, 3, "long.wav", 4294960d, 0, Vector3.zero, Quaternion.identity);
         Assert.Equal(10.296f, radio.Speaker().time, 3);

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using IxviZo;
+using Photon.Pun;
+using Photon.Realtime;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -37,11 +39,15 @@ static class World
         Game.Boot(folder);
     }
 
-    /// <summary>A level where the bought radio stands in front of the player, with tracks of 1 s and 3 s unless music is given.</summary>
-    public static RadioPlayback Level(string config = "", params (string Name, byte[] Data)[] music)
+    /// <summary>
+    /// A level where the bought radio stands in front of the player, with tracks of 1 s and 3 s unless
+    /// music is given; with an actor number the player is that actor in a room whose master is actor 1.
+    /// </summary>
+    public static RadioPlayback Level(string config = "", int actor = 0, params (string Name, byte[] Data)[] music)
     {
         Start(config, music.Length > 0 ? music : [("one.wav", MusicTests.Wav(1)), ("two.wav", MusicTests.Wav(3))]);
         Engine.Run(0.1f);
+        if (actor != 0) PhotonNetwork.JoinRoom(new Player(actor), new Player(1));
         Game.StartRun();
         Game.Buy(RadioItem.AssetName);
         Game.LoadLevel();

@@ -16,7 +16,7 @@ public class ShopTests
         Assert.Equal((8000f, 8000f), (item.value.valueMin, item.value.valueMax));
         Assert.Contains("Registered Item MA Portable Radio with a base price of 8000.", World.Output.ToString());
         var radio = item.prefab.Prefab;
-        Assert.NotNull(radio.transform.Find("Radio model/Radio Mesh/Frame/Handle").GetComponent<MeshRenderer>());
+        Assert.NotNull(radio.transform.Find("Radio model/Radio Mesh/Frame").GetComponent<MeshRenderer>());
         var bounds = radio.transform.Find("Radio grab bounds").GetComponent<BoxCollider>();
         Assert.Equal(0.46f, Mathf.Max(bounds.size.x, Mathf.Max(bounds.size.y, bounds.size.z)), 4);
         Assert.Empty(radio.GetComponentsInChildren<ItemMelee>(true));

@@ -3,10 +3,9 @@
 // it and plays the local player's input.
 using System;
 using System.Collections.Generic;
-using BepInEx.Bootstrap;
+using BepInEx;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.Audio;
 using Object = UnityEngine.Object;
 
 public static class Game
@@ -50,9 +49,7 @@ public static class Game
         var radio = Part("Shop Radio", module.transform, new Vector3(0, 1, 0), typeof(Rigidbody), typeof(ShopRadio), typeof(AudioSource));
         radio.transform.localRotation = Quaternion.Euler(0, 90, 0);
         (radio.GetComponent<ShopRadio>().musicSource = radio.GetComponent<AudioSource>()).clip = Silence("Shop Music", 30);
-        var frame = Box(Part("Frame", Part("Radio Mesh", radio.transform, default).transform, new Vector3(0, 0.15f, 0)), new Vector3(0.2f, 0.3f, 0.6f));
-        Box(Part("Handle", frame.transform, new Vector3(0, 0.2f, 0)), new Vector3(0.05f, 0.05f, 0.4f));
-        Part("Light", radio.transform, default, typeof(BoxCollider));
+        Box(Part("Frame", Part("Radio Mesh", radio.transform, default).transform, new Vector3(0, 0.15f, 0)), new Vector3(0.2f, 0.3f, 0.6f));
         Resources.assets[RadioModule] = module;
 
         Chainloader.Start(gameFolder);

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Photon.Pun;
 using UnityEngine;
-using UnityEngine.Audio;
 using UnityEngine.Events;
 using UnityEngine.InputSystem;
 
@@ -162,16 +161,8 @@ public class PhysGrabObject : MonoBehaviour, IPunObservable
     void Awake() => rb = GetComponent<Rigidbody>();
     public void OverrideGrabDisable(float time) => grabDisabledUntil = Time.time + time;
 
-    public void OverrideKinematic(float time)
-    {
-        kinematicUntil = Time.time + time;
-        rb.isKinematic = true;
-    }
-
-    void Update()
-    {
-        if (rb.isKinematic && Time.time >= kinematicUntil) rb.isKinematic = false;
-    }
+    // No body is simulated, so nothing reads the kinematic override.
+    public void OverrideKinematic(float time) => kinematicUntil = Time.time + time;
 }
 
 public class PhysGrabObjectImpactDetector : MonoBehaviour

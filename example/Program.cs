@@ -60,7 +60,7 @@ string Run(string[] words)
     switch (words[0])
     {
         case "look" when words.Length == 4:
-            Game.Look(new Vector3(Number(1), Number(2), Number(3)));
+            Host.Look(new Vector3(Number(1), Number(2), Number(3)));
             return "looking along " + GameDirector.instance.MainCamera.transform.forward;
         case "cart":
             var cart = Object.FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None).FirstOrDefault();
@@ -69,18 +69,18 @@ string Run(string[] words)
             Engine.Step();
             return $"cart at {cart.transform.position}; " + Status(radio);
         case "e":
-            Game.Press(InputKey.Interact);
+            Host.Press(InputKey.Interact);
             return Status(radio);
         case "click":
-            Game.Mouse(true);
+            Host.Mouse(true);
             var grabbed = grabber.grabbed;
-            Game.Mouse(false);
+            Host.Mouse(false);
             return (grabbed ? "grabbed and let go; " : "nothing grabbed; ") + Status(radio);
         case "hold":
-            Game.Mouse(true);
+            Host.Mouse(true);
             return (grabber.grabbed ? $"holding {grabber.grabbedPhysGrabObject.name}" : "nothing grabbed") + "; " + Status(radio);
         case "drop":
-            Game.Mouse(false);
+            Host.Mouse(false);
             return "let go; " + Status(radio);
         case "carry":
             if (!grabber.grabbed) return "nothing held";
@@ -93,10 +93,10 @@ string Run(string[] words)
     {
         case "look" when words[1] == "radio":
             var side = words.Length == 2 ? 0 : words[2] == "right" ? 1 : words[2] == "left" ? -1 : throw new FormatException();
-            Game.Look(radio.transform.Find("Radio grab bounds").GetComponent<BoxCollider>(), side);
+            Host.Look(radio.transform.Find("Radio grab bounds").GetComponent<BoxCollider>(), side);
             return $"looking at the radio{(side == 0 ? "" : " " + words[2])} from {GameDirector.instance.MainCamera.transform.position}";
         case "knock":
-            Game.Knock(radio, Vector3.up * Number(1), Vector3.up);
+            Host.Knock(radio, Vector3.up * Number(1), Vector3.up);
             return Status(radio);
     }
     return $"unknown line '{string.Join(' ', words)}'";

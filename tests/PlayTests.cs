@@ -10,10 +10,10 @@ public class PlayTests
 
     static void CarryTo(RadioPlayback radio, Vector3 point)
     {
-        Game.Look(radio.Bounds(), 0);
-        Game.Mouse(true);
+        Host.Look(radio.Bounds(), 0);
+        Host.Mouse(true);
         radio.transform.position = point;
-        Game.Mouse(false);
+        Host.Mouse(false);
         Engine.Run(0.5f);
     }
 
@@ -25,17 +25,17 @@ public class PlayTests
         Assert.True(radio.Speaker().isPlaying && radio.Glow().enabled);
         Assert.Equal("one", radio.Speaker().clip.name);
 
-        Game.Press(InputKey.Interact);
+        Host.Press(InputKey.Interact);
         Assert.False(radio.Speaker().isPlaying || radio.Glow().enabled);
 
-        Game.Mouse(true);
+        Host.Mouse(true);
         Assert.True(PhysGrabber.instance.grabbed);
-        Game.Press(InputKey.Interact);
+        Host.Press(InputKey.Interact);
         Assert.True(radio.Speaker().isPlaying);
-        Game.Mouse(false);
+        Host.Mouse(false);
 
         radio.transform.position = new Vector3(0, 0.8f, 4);
-        Game.Press(InputKey.Interact);
+        Host.Press(InputKey.Interact);
         World.SwitchOn(radio);
         Assert.True(radio.Speaker().isPlaying);
     }
@@ -45,21 +45,21 @@ public class PlayTests
     {
         var radio = World.Level();
         World.SwitchOn(radio);
-        Game.Look(radio.Bounds(), 1);
-        Game.Mouse(true);
+        Host.Look(radio.Bounds(), 1);
+        Host.Mouse(true);
         Assert.False(PhysGrabber.instance.grabbed);
-        Game.Mouse(false);
+        Host.Mouse(false);
         Assert.Contains("[UI] Głośność radia 4/10", World.Output.ToString());
         Assert.Equal(Mathf.Pow(0.4f, 1.55f), radio.Speaker().volume, 4);
         Assert.Equal(Mathf.Lerp(3, 14, 0.4f) * 1.5f, radio.Speaker().maxDistance, 4);
 
-        Game.Look(radio.Bounds(), -1);
-        Game.Mouse(true);
-        Game.Mouse(false);
+        Host.Look(radio.Bounds(), -1);
+        Host.Mouse(true);
+        Host.Mouse(false);
         Assert.Equal(Mathf.Pow(0.3f, 1.55f), radio.Speaker().volume, 4);
 
-        Game.Look(radio.Bounds(), 0);
-        Game.Mouse(true);
+        Host.Look(radio.Bounds(), 0);
+        Host.Mouse(true);
         Assert.True(PhysGrabber.instance.grabbed);
     }
 
@@ -68,16 +68,16 @@ public class PlayTests
     {
         var radio = World.Level();
         World.SwitchOn(radio);
-        Game.Knock(radio.gameObject, Vector3.up * 3, Vector3.up);
+        Host.Knock(radio.gameObject, Vector3.up * 3, Vector3.up);
         Assert.Equal("two", radio.Speaker().clip.name);
-        Game.Knock(radio.gameObject, Vector3.up * 3, Vector3.up);
+        Host.Knock(radio.gameObject, Vector3.up * 3, Vector3.up);
         Assert.Equal("two", radio.Speaker().clip.name);
 
         Engine.Run(0.4f);
-        Game.Knock(radio.gameObject, Vector3.right * 6, Vector3.up);
+        Host.Knock(radio.gameObject, Vector3.right * 6, Vector3.up);
         Assert.Equal("one", radio.Speaker().clip.name);
         Engine.Run(0.4f);
-        Game.Knock(radio.gameObject, Vector3.up * 2, Vector3.up);
+        Host.Knock(radio.gameObject, Vector3.up * 2, Vector3.up);
         Assert.Equal("one", radio.Speaker().clip.name);
     }
 
@@ -105,7 +105,7 @@ public class PlayTests
         var radio = World.Level();
         World.SwitchOn(radio);
         var camera = GameDirector.instance.MainCamera.transform;
-        Game.Look(new Vector3(0.5f, 1, 3));
+        Host.Look(new Vector3(0.5f, 1, 3));
         Engine.Step();
 
         var glow = radio.Glow().transform;
@@ -154,8 +154,8 @@ public class PlayTests
     {
         var radio = World.Level($"[Radio]\nStarting volume = {level}\n");
         World.SwitchOn(radio);
-        Game.Look(radio.Bounds(), edge);
-        Game.Mouse(true);
+        Host.Look(radio.Bounds(), edge);
+        Host.Mouse(true);
         Assert.Contains($"[UI] Głośność radia {level}/10", World.Output.ToString());
         Assert.Equal(volume, radio.Speaker().volume);
     }
@@ -165,7 +165,7 @@ public class PlayTests
     {
         var radio = World.Level("", 0, ("only.wav", MusicTests.Wav(1)));
         World.SwitchOn(radio);
-        Game.Knock(radio.gameObject, Vector3.up * 3, Vector3.up);
+        Host.Knock(radio.gameObject, Vector3.up * 3, Vector3.up);
         Assert.Equal("only", radio.Speaker().clip.name);
     }
 

@@ -62,8 +62,8 @@ static class World
 
     public static void SwitchOn(RadioPlayback radio)
     {
-        Game.Look(radio.Bounds(), 0);
-        Game.Press(InputKey.Interact);
+        Host.Look(radio.Bounds(), 0);
+        Host.Press(InputKey.Interact);
     }
 
     public static void Near(Vector3 expected, Vector3 actual) => Assert.True((expected - actual).magnitude < 0.001f, $"expected {expected}, got {actual}");

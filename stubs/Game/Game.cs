@@ -1,6 +1,5 @@
 // Stand-in for the game itself: its content as plain as will run (boxes for meshes, silence for
-// sounds) and the part that boots it, starts a run and loads the shop or a level; the host drives
-// it and plays the local player's input.
+// sounds) and the part that boots it, starts a run and loads the shop or a level.
 using System;
 using System.Collections.Generic;
 using BepInEx;
@@ -106,38 +105,6 @@ public static class Game
         GameDirector.instance.currentState = GameDirector.gameState.Main;
         Cursor.lockState = CursorLockMode.Locked;
     }
-
-    // The local player's input, a frame at a time, and a knock on an object.
-    public static void Look(Vector3 point)
-    {
-        var camera = GameDirector.instance.MainCamera.transform;
-        camera.rotation = Quaternion.LookRotation(point - camera.position);
-    }
-
-    /// <summary>Looks at a box's centre, or with side 1 or -1 near the viewer's right or left edge of it.</summary>
-    public static void Look(BoxCollider box, int side)
-    {
-        var camera = GameDirector.instance.MainCamera.transform;
-        Look(box.transform.TransformPoint(box.center));
-        var across = Mathf.Sign(Vector3.Dot(camera.right, box.transform.right)) * side * box.size.x * 0.45f;
-        Look(box.transform.TransformPoint(box.center + Vector3.right * across));
-    }
-
-    public static void Press(InputKey key)
-    {
-        SemiFunc.down.Add(key);
-        Engine.Step();
-        SemiFunc.down.Clear();
-    }
-
-    public static void Mouse(bool pressed)
-    {
-        UnityEngine.InputSystem.Mouse.current.leftButton.isPressed = pressed;
-        Engine.Step();
-    }
-
-    public static void Knock(GameObject target, Vector3 velocity, Vector3 normal) =>
-        target.SendMessage("OnCollisionEnter", new Collision(velocity, new ContactPoint(target.transform.position, normal)));
 
     static AudioClip Silence(string name, float seconds) => AudioClip.Create(name, (int)(seconds * 44100), 1, 44100, false);
 

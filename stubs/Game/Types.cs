@@ -18,7 +18,7 @@ public static class SemiFunc
     public enum itemSecretShopType { none, Not_Secret }
 
     /// <summary>Stand-in only: the keys the host presses for one frame.</summary>
-    internal static readonly HashSet<InputKey> down = new();
+    public static readonly HashSet<InputKey> down = new();
 
     public static bool InputDown(InputKey key) => down.Contains(key);
     public static PlayerAvatar PlayerAvatarLocal() => GameDirector.instance.PlayerList.FirstOrDefault(player => player.isLocal);

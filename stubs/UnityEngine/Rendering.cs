@@ -50,11 +50,12 @@ public sealed class Mesh : Object
 
 public sealed class Material : Object { }
 
-public sealed class Texture2D(int width, int height, TextureFormat format, bool mipChain) : Object
+/// <summary>Pixels are not kept: nothing is drawn.</summary>
+public sealed class Texture2D : Object
 {
     public TextureWrapMode wrapMode;
-    public Color32[] pixels = new Color32[width * height];
-    public void SetPixels32(Color32[] colors) => pixels = colors;
+    public Texture2D(int width, int height, TextureFormat format, bool mipChain) { }
+    public void SetPixels32(Color32[] colors) { }
     public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
 }
 

@@ -25,7 +25,7 @@ for (string line; (line = Console.ReadLine()) != null && line.Trim() != "quit";)
     }
     catch (Exception error) when (error is FormatException or IndexOutOfRangeException)
     {
-        Console.WriteLine($"'{line}' needs its numbers, as DESIGN.md's lines show");
+        Console.WriteLine($"'{line}' lacks a word or has a number it can't read");
     }
 }
 return 0;

@@ -161,8 +161,17 @@ public class PhysGrabObject : MonoBehaviour, IPunObservable
     void Awake() => rb = GetComponent<Rigidbody>();
     public void OverrideGrabDisable(float time) => grabDisabledUntil = Time.time + time;
 
-    // No body is simulated, so nothing reads the kinematic override.
-    public void OverrideKinematic(float time) => kinematicUntil = Time.time + time;
+    public void OverrideKinematic(float time)
+    {
+        kinematicUntil = Time.time + time;
+        rb.isKinematic = true;
+    }
+
+    /// <summary>The overrides lapse unless they are renewed.</summary>
+    void Update()
+    {
+        if (kinematicUntil > 0 && Time.time >= kinematicUntil) (kinematicUntil, rb.isKinematic) = (0, false);
+    }
 }
 
 public class PhysGrabObjectImpactDetector : MonoBehaviour

@@ -32,7 +32,7 @@ return 0;
 
 string Run(string[] words)
 {
-    var radio = Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).FirstOrDefault(item => item.item && item.item.name == RadioItem)?.gameObject;
+    var radio = Radio();
     var grabber = PhysGrabber.instance;
     switch (words[0])
     {
@@ -54,7 +54,7 @@ string Run(string[] words)
             Game.Buy(RadioItem);
             Game.LoadLevel();
             Engine.Step();
-            return "level loaded; " + Status(Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).First(item => item.item.name == RadioItem).gameObject);
+            return "level loaded; " + Status(Radio());
     }
     if (!GameDirector.instance.MainCamera) return "load the shop or a level first";
     switch (words[0])
@@ -103,6 +103,9 @@ string Run(string[] words)
 
     float Number(int index) => float.Parse(words[index], CultureInfo.InvariantCulture);
 }
+
+static GameObject Radio() => Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None)
+    .FirstOrDefault(item => item.item && item.item.name == RadioItem)?.gameObject;
 
 static string Spot(Vector3 position) => Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
     .Where(spot => spot is ShopRadio or ItemVolume or ExtractionPoint).MinBy(spot => (spot.transform.position - position).sqrMagnitude)?.name;

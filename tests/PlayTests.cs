@@ -187,9 +187,7 @@ public class PlayTests
     [Fact]
     public void ASecondRadioDoesNotTakeATakenCartSlot()
     {
-        World.Start();
-        Game.StartRun();
-        Game.Buy(RadioItem.AssetName);
+        World.Level();
         Game.Buy(RadioItem.AssetName);
         Game.LoadLevel();
         var radios = Object.FindObjectsByType<RadioPlayback>(FindObjectsSortMode.None);

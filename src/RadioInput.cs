@@ -30,7 +30,7 @@ internal static class RadioInput
             Aim();
             // A held radio is toggled through the ItemToggle patch, not here.
             if (aimedRadio && !aimedRadio.GrabbedLocally)
-                aimedRadio.Request((byte)RadioPlayback.Toggle);
+                aimedRadio.Request(RadioPlayback.Toggle);
         }
     }
 
@@ -75,7 +75,7 @@ internal static class RadioInput
         if (!camera) camera = GameDirector.instance.MainCamera.transform;
         aimRight = camera.right;
 
-        var maxDistance = 3.5f;
+        var maxDistance = RadioPlayback.Reach;
         // RaycastNonAlloc returns hits in no set order, so the loop keeps the nearest by shrinking
         // maxDistance. A nearer non-radio hit leaves aimedRadio null. Triggers count only when
         // they belong to a mounted radio.
@@ -110,7 +110,7 @@ internal static class RadioInput
             var radio = __instance.GetComponent<RadioPlayback>();
             if (!radio) return true;
             if (!radio.Mounted && __instance.toggleState != __0)
-                radio.Request((byte)RadioPlayback.Toggle);
+                radio.Request(RadioPlayback.Toggle);
             return false;
         }
     }

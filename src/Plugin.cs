@@ -8,7 +8,7 @@ namespace IxviZo;
 /// Soft dependency: the plugin loads after MoreStandsForShops when that plugin is present, and
 /// still loads without it.
 /// </summary>
-[BepInDependency("DarkSpider90.MoreStandsForShops", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(RadioShopStock.MoreStandsId, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("REPOLib", "4.5.1")]
 [BepInPlugin(Id, "MA Portable Radio", Version)]
 public sealed class Plugin : BaseUnityPlugin

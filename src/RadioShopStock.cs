@@ -54,7 +54,7 @@ static class RadioShopStock
 	/// </summary>
 	static void FilterChance(Item __0, ref int __result)
 	{
-		if (__0 && __0.name == "Item MA Portable Radio" && SemiFunc.RunIsShop())
+		if (__0 && __0.name == RadioItem.AssetName && SemiFunc.RunIsShop())
 			__result = 0;
 	}
 
@@ -67,7 +67,7 @@ static class RadioShopStock
 		__state = null;
 		if (!SemiFunc.RunIsShop() || !SemiFunc.IsMasterClientOrSingleplayer() || !StatsManager.instance)
 			return;
-		if (!StatsManager.instance.itemDictionary.TryGetValue("Item MA Portable Radio", out var item) ||
+		if (!StatsManager.instance.itemDictionary.TryGetValue(RadioItem.AssetName, out var item) ||
 			!item || item.prefab == null || !item.prefab.Prefab)
 			return;
 
@@ -96,7 +96,7 @@ static class RadioShopStock
 		// With no pending list, spawns are applied at once, so an existing shop radio means it is
 		// already stocked.
 		if (__0 == null && UnityEngine.Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).Any(item =>
-				item.item && item.item.name == "Item MA Portable Radio" && (bool)ShopItem.GetValue(item))) return;
+				item.item && item.item.name == RadioItem.AssetName && (bool)ShopItem.GetValue(item))) return;
 
 		// Iterates backwards so RemoveAt does not skip entries; every other copy is dropped so
 		// only one remains.

@@ -23,13 +23,13 @@ internal static class RadioCartSlot
         var inCartPosition = cartTransform.InverseTransformPoint(inCart.position);
         var inCartHalf = inCart.localScale * 0.5f;
 
-        var toolAxis = cartTransform.TransformVector(Vector3.right);
-        var toolDepthAxis = cartTransform.TransformVector(Vector3.forward);
-        var toolLength = toolAxis.magnitude;
-        var toolDepth = toolDepthAxis.magnitude;
+        var cartAxisX = cartTransform.TransformVector(Vector3.right);
+        var cartAxisZ = cartTransform.TransformVector(Vector3.forward);
+        var cartScaleX = cartAxisX.magnitude;
+        var cartScaleZ = cartAxisZ.magnitude;
         // These are the cart's world scale along x and z. Later steps divide by them, so near-zero
         // values are rejected here.
-        if (toolLength < 0.001f || toolDepth < 0.001f) return false;
+        if (cartScaleX < 0.001f || cartScaleZ < 0.001f) return false;
 
         var cartGrabPoint = cart.cartGrabPoint;
         // When the grab point lies more than 0.15 beyond In Cart's centre along z, the sign flips
@@ -57,14 +57,14 @@ internal static class RadioCartSlot
         var inCartWidth = Mathf.Abs(inCartAxisZ.z) + Mathf.Abs(inCartAxisY.z) + Mathf.Abs(inCartAxisX.z);
         // Converts the world half-width plus a 5 cm margin into cart-local units. For example,
         // (0.2 + 0.05) / 1 = 0.25.
-        var radioCenterToMinGrabPoint = (radioHalfWidth + 0.05f) / toolDepth;
+        var radioHalfWidthInCart = (radioHalfWidth + 0.05f) / cartScaleZ;
         // The inward shift is capped at 55% of the half-width and is never negative.
         var inwardShift = Mathf.Min(inCartWidth * 0.55f,
-            Mathf.Max(0f, inCartWidth - radioCenterToMinGrabPoint));
+            Mathf.Max(0f, inCartWidth - radioHalfWidthInCart));
         var slot = inCartPosition - Vector3.forward * cartSign * inwardShift;
         var walls = cart.GetComponentsInChildren<BoxCollider>();
         // Starts at In Cart's edge and widens to the outer face of the farthest wall on that side.
-        var cartendEdge = inCartLength;
+        var cartEndEdge = inCartLength;
         foreach (var wall in walls)
         {
             if (!IsWall(wall)) continue;
@@ -75,27 +75,27 @@ internal static class RadioCartSlot
                                  + Mathf.Abs(localToCart.MultiplyVector(Vector3.up * wallHalf.y).x)
                                  + Mathf.Abs(localToCart.MultiplyVector(Vector3.forward * wallHalf.z).x);
             var wallCenter = localToCart.MultiplyPoint3x4(wall.center);
-            cartendEdge = Mathf.Max(cartendEdge,
+            cartEndEdge = Mathf.Max(cartEndEdge,
                 cartSign * (wallCenter.x - inCartPosition.x) + wallHalfLength);
         }
 
         // The ray starts 0.25 m outside the widest edge and points inward. Each hit shortens the
         // ray, so the last update is the outermost wall face it meets.
-        var rayDistance = (cartendEdge - inCartLength) * toolLength + 0.55f;
+        var rayDistance = (cartEndEdge - inCartLength) * cartScaleX + 0.55f;
         var rayStart = cartTransform.TransformPoint(
-            slot + Vector3.right * cartSign * (cartendEdge + 0.25f / toolLength));
+            slot + Vector3.right * cartSign * (cartEndEdge + 0.25f / cartScaleX));
         var ray = new Ray(rayStart, -cartTransform.right * cartSign);
         foreach (var wall in walls)
         {
             if (!IsWall(wall) || !wall.Raycast(ray, out var hit, rayDistance)) continue;
             rayDistance = hit.distance;
-            cartendEdge = cartSign
+            cartEndEdge = cartSign
                           * (cartTransform.InverseTransformPoint(hit.point).x - inCartPosition.x);
         }
 
         // Places the radio's back 8 mm outside that face.
-        point = slot + Vector3.right * cartSign * (cartendEdge
-            + (0.008f + radioHalfDepth) / toolLength);
+        point = slot + Vector3.right * cartSign * (cartEndEdge
+            + (0.008f + radioHalfDepth) / cartScaleX);
         rotation = Quaternion.Euler(0f, cartSign * 90f, 0f);
         return true;
     }

@@ -52,8 +52,8 @@ internal sealed class RadioGlow : MonoBehaviour
         halo.enabled = camera;
         if (!camera) return;
 
-        var localCenter = body.transform.TransformPoint(body.center);
-        var lookDirection = (camera.transform.position - localCenter).normalized;
+        var worldCenter = body.transform.TransformPoint(body.center);
+        var lookDirection = (camera.transform.position - worldCenter).normalized;
         var localDirection = body.transform.InverseTransformDirection(lookDirection);
         var localHalf = body.size * 0.5f;
         // Distance from the box centre to its surface along the view direction. For example, half
@@ -64,7 +64,7 @@ internal sealed class RadioGlow : MonoBehaviour
             + Mathf.Abs(localDirection.y) * localHalf.y * body.transform.lossyScale.y
             + Mathf.Abs(localDirection.z) * localHalf.z * body.transform.lossyScale.z;
         halo.transform.SetPositionAndRotation(
-            localCenter - lookDirection * (surfaceDistance + 0.015f),
+            worldCenter - lookDirection * (surfaceDistance + 0.015f),
             camera.transform.rotation);
     }
 

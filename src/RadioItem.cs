@@ -41,7 +41,7 @@ internal static class RadioItem
                 ReportMissingAssets("The vanilla shop item used for the radio's physical controls is unavailable.");
                 return;
             }
-            var module = U.Resources.Load<GameObject>(RadioModule);
+            var module = Resources.Load<GameObject>(RadioModule);
             var shopRadio = module ? module.GetComponentInChildren<ShopRadio>(true) : null;
             if (!shopRadio)
             {
@@ -148,7 +148,7 @@ internal static class RadioItem
         var centerOfMass = radio.transform.Find("Center of Mass");
         if (centerOfMass) U.Object.DestroyImmediate(centerOfMass.gameObject);
         radio.GetComponent<PhysGrabObject>().ignoreGrabPointCentering = false;
-        var rigidbody = radio.GetComponent<U.Rigidbody>();
+        var rigidbody = radio.GetComponent<Rigidbody>();
         // Caps speed. Damping is only ever raised, never lowered.
         rigidbody.maxLinearVelocity = 5f;
         rigidbody.maxAngularVelocity = 8f;

@@ -32,19 +32,19 @@ internal static class RadioMusic
     internal static AudioClip GetTrack(string track) =>
         Clips.TryGetValue(track, out var clip) ? clip : null;
 
-    private static UnityEngine.AudioType GetAudioType(string path)
+    private static AudioType GetAudioType(string path)
     {
         // Extensions match case-insensitively; other files are skipped.
         switch (Path.GetExtension(path).ToLowerInvariant())
         {
             case ".ogg":
-                return UnityEngine.AudioType.OGGVORBIS;
+                return AudioType.OGGVORBIS;
             case ".mp3":
-                return UnityEngine.AudioType.MPEG;
+                return AudioType.MPEG;
             case ".wav":
-                return UnityEngine.AudioType.WAV;
+                return AudioType.WAV;
             default:
-                return UnityEngine.AudioType.UNKNOWN;
+                return AudioType.UNKNOWN;
         }
     }
 
@@ -75,14 +75,14 @@ internal static class RadioMusic
         foreach (var path in files)
         {
             var type = GetAudioType(path);
-            if (type == UnityEngine.AudioType.UNKNOWN) continue;
+            if (type == AudioType.UNKNOWN) continue;
 
             // Clips load one at a time; Tracks grows as each one finishes.
             yield return LoadClip(new Uri(path), type, Path.GetFileName(path));
         }
     }
 
-    private static IEnumerator LoadClip(Uri uri, UnityEngine.AudioType type, string label)
+    private static IEnumerator LoadClip(Uri uri, AudioType type, string label)
     {
         // The local path is sent as a file URI. The request is disposed after this coroutine ends.
         using var request = UnityWebRequestMultimedia.GetAudioClip(uri.AbsoluteUri, type);

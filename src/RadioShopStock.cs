@@ -81,7 +81,7 @@ static class RadioShopStock
 				!volume.GetComponentInParent<ItemAttributes>())
 			.OrderBy(volume => volume.transform.position.x)
 			.ThenBy(volume => volume.transform.position.z)
-			.Select(volume => new Pose(volume.transform.position, UnityEngine.Quaternion.Euler(0, volume.transform.eulerAngles.y, 0)))
+			.Select(volume => new Pose(volume.transform.position, Quaternion.Euler(0, volume.transform.eulerAngles.y, 0)))
 			.ToArray();
 	}
 
@@ -118,20 +118,20 @@ static class RadioShopStock
 	static Pose OriginalPose(ShopRadio radio)
 	{
 		var frame = radio.transform.Find("Radio Mesh/Frame");
-		var renderer = frame ? frame.GetComponent<UnityEngine.Renderer>() : null;
+		var renderer = frame ? frame.GetComponent<Renderer>() : null;
 		// Without the frame renderer, the grab point is 0.25 above the radio's pivot.
-		var grab = renderer ? renderer.bounds.center : radio.transform.position + UnityEngine.Vector3.up * 0.25f;
-		var flatRight = UnityEngine.Vector3.ProjectOnPlane(radio.transform.right, UnityEngine.Vector3.up);
+		var grab = renderer ? renderer.bounds.center : radio.transform.position + Vector3.up * 0.25f;
+		var flatRight = Vector3.ProjectOnPlane(radio.transform.right, Vector3.up);
 		// Keeps only yaw; if the right axis points almost straight up, the rotation is identity.
-		var rotation = flatRight.sqrMagnitude > 0.001f ? UnityEngine.Quaternion.LookRotation(flatRight) : UnityEngine.Quaternion.identity;
-		return new Pose(grab + UnityEngine.Vector3.up * 0.04f, rotation);
+		var rotation = flatRight.sqrMagnitude > 0.001f ? Quaternion.LookRotation(flatRight) : Quaternion.identity;
+		return new Pose(grab + Vector3.up * 0.04f, rotation);
 	}
 
 	static Pose FallbackPose(ShopManager shop, Pose[] shelves, IList pending)
 	{
 		var taken = pending == null
 			? UnityEngine.Object.FindObjectsByType<ItemAttributes>(FindObjectsSortMode.None).Select(item => item.transform.position).ToArray()
-			: pending.Cast<object>().Select(spawn => (UnityEngine.Vector3)SpawnPosition.GetValue(spawn)).ToArray();
+			: pending.Cast<object>().Select(spawn => (Vector3)SpawnPosition.GetValue(spawn)).ToArray();
 		foreach (var shelf in shelves)
 			if (!taken.Any(point => (point - shelf.position).sqrMagnitude < 0.25f)) return shelf;
 
@@ -140,11 +140,11 @@ static class RadioShopStock
 		if (checkout)
 		{
 			var transform = checkout.surplusSpawnTransform ? checkout.surplusSpawnTransform : checkout.transform;
-			return new Pose(transform.position + UnityEngine.Vector3.up * 0.25f, UnityEngine.Quaternion.Euler(0, transform.eulerAngles.y, 0));
+			return new Pose(transform.position + Vector3.up * 0.25f, Quaternion.Euler(0, transform.eulerAngles.y, 0));
 		}
 		// With every shelf taken and no checkout, the radio sits 0.3 above the first shelf.
-		if (shelves.Length > 0) return new Pose(shelves[0].position + UnityEngine.Vector3.up * 0.3f, shelves[0].rotation);
-		return new Pose(shop.transform.position + UnityEngine.Vector3.up, UnityEngine.Quaternion.identity);
+		if (shelves.Length > 0) return new Pose(shelves[0].position + Vector3.up * 0.3f, shelves[0].rotation);
+		return new Pose(shop.transform.position + Vector3.up, Quaternion.identity);
 	}
 
 	/// <summary>
@@ -158,10 +158,10 @@ static class RadioShopStock
 			if (!RadioItem.Available || !SemiFunc.RunIsShop()) return;
 			__instance.enabled = false;
 			if (__instance.musicSource) __instance.musicSource.Stop();
-			foreach (var renderer in __instance.GetComponentsInChildren<UnityEngine.Renderer>()) renderer.enabled = false;
-			foreach (var collider in __instance.GetComponentsInChildren<UnityEngine.Collider>()) collider.enabled = false;
-			foreach (var source in __instance.GetComponentsInChildren<UnityEngine.AudioSource>()) source.Stop();
-			var rigidbody = __instance.GetComponent<UnityEngine.Rigidbody>();
+			foreach (var renderer in __instance.GetComponentsInChildren<Renderer>()) renderer.enabled = false;
+			foreach (var collider in __instance.GetComponentsInChildren<Collider>()) collider.enabled = false;
+			foreach (var source in __instance.GetComponentsInChildren<AudioSource>()) source.Stop();
+			var rigidbody = __instance.GetComponent<Rigidbody>();
 			if (rigidbody)
 			{
 				rigidbody.useGravity = false;

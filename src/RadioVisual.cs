@@ -16,7 +16,7 @@ static class RadioVisual
 		visual.SetParent(item, false);
 		// Turns the copied model a quarter turn about the vertical axis before its bounds are
 		// measured.
-		visual.localRotation = UnityEngine.Quaternion.Euler(0, -90, 0);
+		visual.localRotation = Quaternion.Euler(0, -90, 0);
 		CopyMesh(source, visual);
 		CopyChildren(source, visual);
 
